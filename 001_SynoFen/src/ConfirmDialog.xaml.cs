@@ -18,11 +18,11 @@ public partial class ConfirmDialog : Window
     }
 
     /// <summary>
-    /// Unless danger is false, the confirm button keeps the warning look.
+    /// Unless destructive is false, the confirm button keeps the warning look.
     /// </summary>
-    public static bool Ask(Window owner, string title, string body, string verb, bool danger = true)
+    public static bool Ask(Window owner, string title, string body, string verb, bool destructive = true)
     {
-        var dialog = new ConfirmDialog(title, body, verb, danger) { Owner = owner };
+        var dialog = new ConfirmDialog(title, body, verb, destructive) { Owner = owner };
         return dialog.ShowDialog() == true;
     }
 

@@ -394,7 +394,7 @@ public partial class MainWindow : Window
 
     private static string Noun(string kind) => kind switch
     {
-        Kinds.AddIn => "add-in",
+        Kinds.Addin => "add-in",
         Kinds.Plugin => "plugin",
         Kinds.Skill => "skill",
         Kinds.Web => "website",
@@ -441,7 +441,7 @@ public partial class MainWindow : Window
 
     private RadioButton NavOf(string kind) => kind switch
     {
-        Kinds.AddIn => AddinsNav,
+        Kinds.Addin => AddinsNav,
         Kinds.Plugin => PluginsNav,
         Kinds.Skill => SkillsNav,
         Kinds.Web => WebNav,
@@ -768,7 +768,7 @@ public partial class MainWindow : Window
         card.Refresh(card.Listing, _online);            // take a fresh look at what is installed now
         // With a use step, an up-to-date card still goes ahead, because the step is the purpose of
         // the download, such as adding to more Revit years or saving the file again.
-        if (card.State.Action == CardAction.UpToDate && use is null)
+        if (card.State.Action == CardAction.Open && use is null)
         {
             Status(card.Note ?? $"{card.Name} is already up to date.");
             return false;
@@ -1301,6 +1301,7 @@ public partial class MainWindow : Window
             Status(ex.Message, danger: true);
         }
         ShowAccount();
+        if (!_account.SignedIn && !_settings.SignInSkipped) ShowSignIn();
     }
 
     /// <summary>Opens the sign-in page on its first tab, with no error shown.</summary>
@@ -1681,7 +1682,7 @@ public partial class MainWindow : Window
         if (!PromptDialog.Ask(this, "Enter a licence key",
             "A key looks like RUM-7K3Q-XW4T-RB9E and comes from the owner by e-mail. " +
             "It activates the application on this PC.", "Activate",
-            [new PromptField("Licence key", explain: "The product is recognised from the first letters.", focus: true)],
+            [new PromptField("Licence key", Hint: "The product is recognised from the first letters.")],
             async values =>
             {
                 // A blank key is refused before the service is asked.
@@ -1746,11 +1747,11 @@ public partial class MainWindow : Window
     {
         var email = _account.Account?.Email ?? "";
         if (!PromptDialog.Ask(this, "Change password", "The other PCs stay signed in.", "Change password",
-            [new PromptField("Current password", password: true),
-            new PromptField("New password", password: true,
-                explain: "8 to 64 characters. It cannot be your e-mail, "
+            [new PromptField("Current password", Password: true),
+            new PromptField("New password", Password: true,
+                Hint: "8 to 64 characters. It cannot be your e-mail, "
                     + "and it cannot start or end with a space."),
-            new PromptField("New password, once more", password: true)],
+            new PromptField("New password, once more", Password: true)],
             async v =>
             {
                 // The rule is checked before the current password is sent.
@@ -1797,7 +1798,7 @@ public partial class MainWindow : Window
         if (!PromptDialog.Ask(this, "Delete your account?",
             "The sign-in is removed on every PC. The licences stay with the owner and keep working where they are " +
             "activated. This cannot be undone.", "Delete account",
-            [new PromptField("Your password", password: true)],
+            [new PromptField("Your password", Password: true)],
             async v =>
             {
                 try
@@ -1806,7 +1807,7 @@ public partial class MainWindow : Window
                     return null;
                 }
                 catch (AccountException ex) { return ex.Message; }
-            }, destructive: true)) return;
+            }, danger: true)) return;
         SignedOut();
         Status("Your account is deleted.");
     }
@@ -1849,7 +1850,7 @@ public partial class MainWindow : Window
     private static readonly Dictionary<string, string> KindLines = new()
     {
         [Kinds.Desktop] = "Windows programs for engineers",
-        [Kinds.AddIn] = "Tabs inside Revit",
+        [Kinds.Addin] = "Tabs inside Revit",
         [Kinds.Plugin] = "Tools that work inside Claude",
         [Kinds.Skill] = "Ready engineering jobs for Claude and ChatGPT",
         [Kinds.Web] = "Ours first, then websites engineers use every day",

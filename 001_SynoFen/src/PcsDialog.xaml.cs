@@ -64,7 +64,7 @@ namespace SynoFen
             if (!ConfirmDialog.Ask(this, $"Free {row.Pc.Name}?",
                     $"{_licence.ProductName} stops working on {row.Pc.Name} at its next check-in, " +
                     "and the place can be used on another PC.",
-                    "Free", danger: true))
+                    "Free", destructive: true))
                 return;
 
             // Disabling the whole window stops a second Free or Close while the request is in

@@ -279,7 +279,8 @@ public static class Fingerprint
             // is the fallback, so the value changes if the PC is renamed.
             basis = key?.GetValue("MachineGuid") as string ?? Environment.MachineName;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException
+                                   or PlatformNotSupportedException)
         {
             basis = Environment.MachineName;
         }

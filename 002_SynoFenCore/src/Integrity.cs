@@ -253,3 +253,6 @@ public static class Integrity
 /// Files: the code it put there.
 /// </summary>
 public sealed record InstallMark(string Version, string[] Roots, FileMark[] Files);
+
+/// <summary>One recorded code file: its path, size, last write time (UTC ticks) and SHA-256.</summary>
+public sealed record FileMark(string Path, long Size, long Time, string Sha256);

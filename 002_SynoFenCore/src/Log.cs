@@ -10,6 +10,35 @@ public static class Log
 
     private static bool _rotated;
 
+    /// <summary>Adds a line to the log. A log that cannot be written is passed over: the app keeps working.</summary>
+    public static void Write(string text)
+    {
+        lock (Gate)
+        {
+            try
+            {
+                Directory.CreateDirectory(Folder);
+                if (!_rotated)
+                {
+                    _rotated = true;
+                    Rotate(FilePath, DateTime.Now);
+                }
+                File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {text}{Environment.NewLine}");
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+    }
+
+    /// <summary>The last <paramref name="lines"/> lines of the log, or "" when there is none.</summary>
+    public static string Tail(int lines)
+    {
+        lock (Gate)
+        {
+            try { return string.Join(Environment.NewLine, File.ReadLines(FilePath).TakeLast(lines)); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return ""; }
+        }
+    }
+
     /// <returns>Whether the old file was moved aside.</returns>
     public static bool Rotate(string path, DateTime now)
     {
