@@ -610,7 +610,7 @@ public partial class MainWindow : Window
                 : (Year: y, Note: "Not supported by " + card.Name, Selected: false, Enabled: false)).ToArray();
         var chosen = ChoiceDialog.AskMany(this, $"Add {card.Name} to Revit",
             "Choose the Revit versions that get it.",
-            rows.Select(r => ($"Revit {r.Year}", r.Note, r.Selected, r.Enabled)).ToArray(), "Add");
+            rows.Select(r => ($"Revit {r.Year}", r.Note, r.Enabled, r.Selected)).ToArray(), "Add");
         if (chosen is not { Length: > 0 }) return;
         // chosen holds indexes into rows, in the same order as the dialog lines.
         var years = chosen.Select(i => rows[i].Year).ToArray();
