@@ -176,3 +176,25 @@ public class LicensingTests : IDisposable
         Assert.Empty(Licensing.ToRewrite(List(Held(), Held(state: "expired", here: true)), [_beam]));
     }
 }
+
+public class SettingsTests
+{
+    [Fact]
+    public void Settings_are_kept_between_runs_and_an_unreadable_file_gives_the_defaults()
+    {
+        using var data = new TempData();
+        var settings = AppSettings.Load();
+        settings.HiddenApps.Add("beam-check");
+        settings.Announced["beam-check"] = "1.2.0";
+        settings.DarkTheme = false;
+        settings.Save();
+
+        var again = AppSettings.Load();
+        Assert.Equal(["beam-check"], again.HiddenApps);
+        Assert.Equal("1.2.0", again.Announced["beam-check"]);
+        Assert.False(again.DarkTheme);
+
+        File.WriteAllText(AppSettings.FilePath, "{ not json");
+        Assert.True(AppSettings.Load().DarkTheme);
+    }
+}
