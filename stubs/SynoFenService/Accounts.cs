@@ -2,6 +2,7 @@
 // written to the console instead of e-mailed, and a licence server that always refuses.
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using SynoFen.Core;
 
 namespace SynoFen.Stubs;
@@ -124,7 +125,8 @@ public sealed class Accounts
         Signed(app, "POST", "api/licences/claim", (_, _, _) => No(403, NoKey));
         Signed(app, "POST", "api/trials", (_, _, _) => No(403, NoTrial));
         Signed(app, "POST", "api/licences/{id}/activate", (_, _, _) => No(403, NoLicence));
-        Signed(app, "POST", "api/licences/{id}/release", (_, _, _) => No(403, NoLicence));
+        // This PC's release sends an empty body, another PC's `{ "pc": "<pc id>" }`: both are refused alike.
+        On<JsonObject>(app, "POST", "api/licences/{id}/release", (c, _) => WithSeat(c, (_, _, _) => No(403, NoLicence)));
         Signed(app, "GET", "api/licences/{id}/pcs", (_, _, _) => No(404, NoLicence));
     }
 

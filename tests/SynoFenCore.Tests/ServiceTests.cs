@@ -213,6 +213,10 @@ public class ServiceTests
         Assert.Equal(Accounts.NoKey, key.Message);
         var trial = await Assert.ThrowsAsync<AccountException>(() => account.StartTrialAsync(entry.ProductId, [entry]));
         Assert.Equal(Accounts.NoTrial, trial.Message);
+        var licence = new Licence("lic-1", entry.ProductId!, entry.Name, "abcd-1234-efgh", "licence", "active", 2, 2, false, null, null);
+        var free = await Assert.ThrowsAsync<AccountException>(() =>
+            account.FreePcAsync(licence, new LicencePc("pc-2", "Other PC", false, "2026-01-01", "2026-01-02")));
+        Assert.Equal(Accounts.NoLicence, free.Message);
 
         Assert.True(account.SignedIn);
         Assert.False(Directory.Exists(Path.GetDirectoryName(leaseFile)));
