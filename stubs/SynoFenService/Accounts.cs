@@ -82,7 +82,7 @@ public sealed class Accounts
             if (PasswordRule.Problem(r.Password ?? "", r.Password ?? "", m.Email) is { } problem) return No(400, problem);
             SetPassword(m, r.Password!);
             m.Confirmed = true;
-            foreach (var token in _seats.Where(s => s.Value.Email == m.Email).Select(s => s.Key).ToList()) _seats.Remove(token);
+            End(s => s.Email == m.Email);
             return Results.NoContent();
         });
 
@@ -103,20 +103,16 @@ public sealed class Accounts
         Signed(app, "GET", "api/account/pcs", (_, m, c) => Results.Json(_seats.Values.Where(s => s.Email == m.Email)
             .Select(s => new PcSession(s.PcId, s.PcName, s.PcId == c.Request.Headers["X-SynoFen-PC"].ToString(),
                                        $"{s.Since:yyyy-MM-dd HH:mm}", $"{s.LastUsed:yyyy-MM-dd HH:mm}"))));
-        On<SignOut>(app, "POST", "api/account/signout", (c, r) => WithSeat(c, (token, seat, m) =>
+        On<SignOut>(app, "POST", "api/account/signout", (c, r) => WithSeat(c, (token, _, m) =>
         {
-            var ending = r?.Pc is { } pc
-                ? _seats.Where(s => s.Value.Email == m.Email && s.Value.PcId == pc).Select(s => s.Key).ToList()
-                : [token];
-            if (ending.Count == 0) return No(404, "That PC is not signed in.");
-            ending.ForEach(t => _seats.Remove(t));
-            return Results.NoContent();
+            var ended = r?.Pc is { } pc ? End(s => s.Email == m.Email && s.PcId == pc) : _seats.Remove(token) ? 1 : 0;
+            return ended == 0 ? No(404, "That PC is not signed in.") : Results.NoContent();
         }));
         Signed(app, "POST", "api/account/delete", (r, m, _) =>
         {
             if (!Verify(m, r.Password)) return No(401, WrongPassword);
             _members.Remove(m.Email);
-            foreach (var token in _seats.Where(s => s.Value.Email == m.Email).Select(s => s.Key).ToList()) _seats.Remove(token);
+            End(s => s.Email == m.Email);
             return Results.NoContent();
         });
 
@@ -161,11 +157,18 @@ public sealed class Accounts
     private IResult Open(Member m, Pc? pc)
     {
         if (string.IsNullOrWhiteSpace(pc?.Id)) return No(400, "Tell which PC this is.");
-        foreach (var old in _seats.Where(s => s.Value.Email == m.Email && s.Value.PcId == pc.Id).Select(s => s.Key).ToList())
-            _seats.Remove(old);
+        End(s => s.Email == m.Email && s.PcId == pc.Id);
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         _seats[token] = new Seat(m.Email, pc.Id, string.IsNullOrWhiteSpace(pc.Name) ? "PC" : pc.Name.Trim(), DateTime.Now);
         return Results.Json(new { token, account = Info(m) });
+    }
+
+    /// <summary>Ends the sessions that match; how many ended.</summary>
+    private int End(Func<Seat, bool> which)
+    {
+        var ending = _seats.Where(s => which(s.Value)).Select(s => s.Key).ToList();
+        ending.ForEach(t => _seats.Remove(t));
+        return ending.Count;
     }
 
     private Member? Find(string? email) => _members.GetValueOrDefault(email?.Trim() ?? "");
