@@ -872,7 +872,7 @@ public partial class MainWindow : Window
             Log.Write($"{what}: download failed: {ex.Message}");
             Status($"The download of {what} stopped. Check the internet connection and try again.", danger: true);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             Log.Write($"{what}: {ex.Message}");
             Status($"The download of {what} could not be saved on this PC. {ex.Message}", danger: true);
@@ -1012,7 +1012,7 @@ public partial class MainWindow : Window
                 Addins.Remove(card.Listing.Entry);
                 Status($"{card.Name} was removed from Revit {what}.");
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Status($"{card.Name} could not be removed: {ex.Message}", danger: true);
             }
@@ -1041,7 +1041,7 @@ public partial class MainWindow : Window
                 Skills.Remove(card.Listing.Entry);
                 Status($"{card.Name} was removed from Claude Code.");
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Status($"{card.Name} could not be removed: {ex.Message}", danger: true);
             }
@@ -1156,6 +1156,12 @@ public partial class MainWindow : Window
         {
             _installer.ClearPartial();
             Status(ex.Message, danger: true);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            _installer.ClearPartial();
+            Log.Write($"SynoFen {release.Version}: download failed: {ex.Message}");
+            Status($"The download of SynoFen {release.Version} stopped. Check the internet connection and try again.", danger: true);
         }
     }
 

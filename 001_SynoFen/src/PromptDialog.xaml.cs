@@ -48,6 +48,8 @@ namespace SynoFen
 
             // With no fields nothing takes focus and the submit callback gets an empty array.
             Loaded += (_, _) => _inputs.FirstOrDefault()?.Focus();
+            // While submit runs Cancel is disabled, and the title bar's close and Alt+F4 are refused too.
+            Closing += (_, e) => e.Cancel = !CancelButton.IsEnabled;
         }
 
         /// True when the caller's submitted fields were accepted.
@@ -60,8 +62,8 @@ namespace SynoFen
             // ever created, so the cast holds.
             var values = _inputs.Select(i => i is PasswordBox p ? p.Password : ((TextBox)i).Text).ToArray();
 
-            // Cancel is disabled too, so the dialog can't close while submit is still running and
-            // have DialogResult set afterwards.
+            // Cancel is disabled too, and with it closing, so the dialog can't close while submit is
+            // still running and have DialogResult set afterwards.
             OkButton.IsEnabled = CancelButton.IsEnabled = false;
             ErrorText.Visibility = Visibility.Collapsed;
 
