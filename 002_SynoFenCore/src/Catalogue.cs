@@ -106,7 +106,8 @@ public sealed class CatalogueClient(HttpClient http, string publicKeyPem)
     private async Task<AppListing> ReadReleaseAsync(CatalogueEntry entry, CancellationToken ct)
     {
         // One unreadable or unsigned release only marks its own entry with a problem; the rest of
-        // the catalogue still loads. Other exception types still propagate.
+        // the catalogue still loads. Other exception types, and the caller's cancellation, still
+        // propagate.
         try { return new AppListing(entry, await ReadReleaseAsync(new Uri(entry.Latest), ct), null); }
         catch (InvalidDataException) { return Problem(entry, "its update information is incomplete"); }
         catch (NotGenuineException e)
@@ -114,8 +115,8 @@ public sealed class CatalogueClient(HttpClient http, string publicKeyPem)
             Log.Write(e.Message);
             return Problem(entry, "its update information is not genuine");
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException
-                                       or JsonException or UriFormatException)
+        catch (Exception e) when (e is HttpRequestException or JsonException or UriFormatException
+                                       || e is TaskCanceledException && !ct.IsCancellationRequested)
         {
             Log.Write($"{entry.Id}: {e.Message}");
             return Problem(entry, "its update information could not be read");

@@ -146,6 +146,8 @@ public static class Integrity
     foreach (var file in Directory.GetFiles(Folder, "*.json"))
     {
       var id = Path.GetFileNameWithoutExtension(file);
+      // Taken before the record is read: recording removes it, and then this pass stores nothing.
+      var before = FullResults.GetOrAdd(id, Array.Empty<string>());
       var mark = Store.Read<InstallMark>(file);
       // A record that cannot be read is skipped and leaves any earlier full result for that id in
       // place.
@@ -154,9 +156,9 @@ public static class Integrity
       try
       {
         var changed = Compare(mark, full: true).ToArray();
-        // An empty array is stored too, so a clean pass clears what an earlier pass found.
-        FullResults[id] = changed;
-        if (changed.Length > 0)
+        // An empty array is stored too, so a clean pass clears what an earlier pass found; a
+        // record replaced during the comparison keeps its cleared result.
+        if (FullResults.TryUpdate(id, changed, before) && changed.Length > 0)
           Log.Write($"{id}: {changed.Length} file(s) changed since SynoFen installed it: " +
             string.Join(", ", changed.Take(5).Select(Path.GetFileName)));
       }
