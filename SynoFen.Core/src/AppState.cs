@@ -56,13 +56,13 @@ public static class AppState
 
         // Singular and plural wording, e.g. 1 gives "1 program file was", 3 gives "3 program files
         // were".
-        var anyOrAll = changed.Length == 1 ? "1 program file was" : $"{changed.Length} program files were";
+        var howMany = changed.Length == 1 ? "1 program file was" : $"{changed.Length} program files were";
         return state with
         {
             Action = CardAction.Repair,
             ActionText = "Repair",
             ActionEnabled = online && listing.Release is not null,
-            Note = $"{anyOrAll} changed on this PC since SynoFen installed it. Repair puts the genuine files back."
+            Note = $"{howMany} changed on this PC since SynoFen installed it. Repair puts the genuine files back."
         };
     }
 

@@ -25,9 +25,9 @@ public sealed record SiteLinks(
         YouTube: null, Instagram: null, TikTok: null);
 
     /// <summary>Only https addresses are kept.</summary>
-    public SiteLinks Safe() => new(H(Website), H(GitHub), H(LinkedIn), H(YouTube), H(Instagram), H(TikTok));
+    public SiteLinks Safe() => new(Https(Website), Https(GitHub), Https(LinkedIn), Https(YouTube), Https(Instagram), Https(TikTok));
 
-    private static string? H(string? url) =>
+    private static string? Https(string? url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps ? u.ToString() : null;
 }
 
@@ -70,11 +70,11 @@ public sealed class CatalogueClient(HttpClient http, string publicKeyPem)
                 continue;
             }
 
-            var addIn = kind is "skill" or "addin" or "plugin"; // install folders work differently
+            var noInstaller = kind is "skill" or "addin" or "plugin"; // install folders work differently
             if (string.IsNullOrWhiteSpace(e.Id) || string.IsNullOrWhiteSpace(e.Name) ||
                 string.IsNullOrWhiteSpace(e.Latest) ||
-                (!addIn && (string.IsNullOrWhiteSpace(e.UninstallKey) || string.IsNullOrWhiteSpace(e.Exe))) ||
-                (addIn && e.Id.IndexOfAny(['\\', '/', '.']) >= 0))
+                (!noInstaller && (string.IsNullOrWhiteSpace(e.UninstallKey) || string.IsNullOrWhiteSpace(e.Exe))) ||
+                (noInstaller && e.Id.IndexOfAny(['\\', '/', '.']) >= 0))
             {
                 Log.Write($"catalogue: skipped an incomplete entry '{e.Id}'");
                 continue;

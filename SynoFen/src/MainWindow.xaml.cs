@@ -603,8 +603,8 @@ public partial class MainWindow : Window
         var found = Addins.Found(entry);
         // Years that already have the add-in can be chosen but start unticked. Unsupported years
         // are shown but cannot be chosen. Supported years start ticked.
-        var rows = Addins.RevitYears().Select(y => found.TryGetValue(y, out var tabName)
-            ? (Year: y, Note: "Already added · " + tabName, Selected: false, Enabled: true)
+        var rows = Addins.RevitYears().Select(y => found.TryGetValue(y, out var installedVersion)
+            ? (Year: y, Note: "Already added · " + installedVersion, Selected: false, Enabled: true)
             : Addins.Supports(entry, y)
                 ? (Year: y, Note: "On this PC", Selected: true, Enabled: true)
                 : (Year: y, Note: "Not supported by " + card.Name, Selected: false, Enabled: false)).ToArray();
@@ -1466,10 +1466,10 @@ public partial class MainWindow : Window
             StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
 
         var whenIn = signedIn ? Visibility.Visible : Visibility.Collapsed;
-        var out_ = signedIn ? Visibility.Collapsed : Visibility.Visible;
+        var whenOut = signedIn ? Visibility.Collapsed : Visibility.Visible;
         LicencesTableCard.Visibility = ThisPcPanel.Visibility = LicencesButtons.Visibility = whenIn;
         AccountLeft.Visibility = AccountRight.Visibility = AccountButtons.Visibility = whenIn;
-        LicencesSignedOut.Visibility = AccountSignedOut.Visibility = LicenceSignInButton.Visibility = out_;
+        LicencesSignedOut.Visibility = AccountSignedOut.Visibility = LicenceSignInButton.Visibility = whenOut;
         AccountSummaryText.Text = signedIn ? "Signed in as " + account?.Email : "Not signed in";
         if (account is not null)
         {

@@ -38,7 +38,7 @@ namespace SynoFen
         private static readonly Uri DarkSource = new("/SynoFen;component/Themes/Dark.xaml", UriKind.Relative);
 
         // DWMWA_USE_IMMERSIVE_DARK_MODE: with it set, the caption, buttons and resize edge come out dark.
-        private const int DwmaUseImmersiveDarkMode = 20;
+        private const int DwmwaUseImmersiveDarkMode = 20;
 
         /// <summary>
         /// Retints a window's title bar for the current theme. Callable once the handle exists.
@@ -55,7 +55,7 @@ namespace SynoFen
             int dark = IsDark ? 1 : 0;
             try
             {
-                DwmSetWindowAttribute(hwnd, DwmaUseImmersiveDarkMode, ref dark, sizeof(int));
+                DwmSetWindowAttribute(hwnd, DwmwaUseImmersiveDarkMode, ref dark, sizeof(int));
 
                 // Redraw the frame without moving or resizing so the new colouring shows at once.
                 const uint noSize = 0x0001, noMove = 0x0002, noZOrder = 0x0004, framed = 0x0020;
