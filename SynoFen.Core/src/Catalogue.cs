@@ -61,7 +61,7 @@ public sealed class CatalogueClient(HttpClient http, string publicKeyPem)
             var kind = Kinds.Of(e);
 
             // A website needs only an id, a name and an https address.
-            if (kind == "web") // just a link: no release, install key or program
+            if (kind == Kinds.Web) // just a link: no release, install key or program
             {
                 if (string.IsNullOrWhiteSpace(e.Id) || string.IsNullOrWhiteSpace(e.Name) || !Kinds.IsHttps(e.Url))
                     Log.Write($"catalogue: skipped an incomplete website '{e.Id}'");
@@ -70,7 +70,7 @@ public sealed class CatalogueClient(HttpClient http, string publicKeyPem)
                 continue;
             }
 
-            var noInstaller = kind is "skill" or "addin" or "plugin"; // install folders work differently
+            var noInstaller = kind is Kinds.Skill or Kinds.Addin or Kinds.Plugin; // install folders work differently
             if (string.IsNullOrWhiteSpace(e.Id) || string.IsNullOrWhiteSpace(e.Name) ||
                 string.IsNullOrWhiteSpace(e.Latest) ||
                 (!noInstaller && (string.IsNullOrWhiteSpace(e.UninstallKey) || string.IsNullOrWhiteSpace(e.Exe))) ||

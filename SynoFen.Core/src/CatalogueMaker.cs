@@ -53,7 +53,7 @@ namespace SynoFen.Core
                 Need(s.WorksWith == null || s.WorksWith.All(a => Kinds.Assistants.Contains(a)), "\"worksWith\" may list only claude and chatgpt.");
                 // Kinds.Of is called per branch; it maps a null kind to the same thing as "app",
                 // so the else at the end takes both.
-                if (Kinds.Of(s.Kind) == "web")
+                if (Kinds.Of(s.Kind) == Kinds.Web)
                 {
                     // What a website is: there is no installer, nothing runs on the member's machine, so nothing to
                     // close, test, launch or uninstall. Only an address to open, and a logo that travels in the
@@ -64,13 +64,13 @@ namespace SynoFen.Core
                     // Entries are added even when a check above has failed, so the duplicate
                     // checks below still see them; a caller must not write the catalogue while
                     // problems is non-empty.
-                    entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, "", "", "", null, null, 0, "web", false, null,
+                    entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, "", "", "", null, null, 0, Kinds.Web, false, null,
                                                    Pin(s, home, name, problems), Url: s.Url, Yours: s.Yours));
                 }
                 else
                 {
                     Need(Https(s.Latest), "\"latest\" must be the https address of its latest.json.");
-                    if (Kinds.Of(s.Kind) == "skill")
+                    if (Kinds.Of(s.Kind) == Kinds.Skill)
                     {
                         // What a skill is: that it works in Claude or ChatGPT or in both, told so in the catalogue,
                         // with the address of its own place at ChatGPT beside it where it has one.
@@ -79,10 +79,10 @@ namespace SynoFen.Core
                         Need(s.GptUrl == null || Https(s.GptUrl), "\"gptUrl\" must be the https address of the skill's GPT.");
                         Need(s.Icon == null || Https(s.Icon), "\"icon\" must be the https address of icon.png.");
                         Need((s.Icon == null) == (s.IconFile == null), "\"icon\" and \"iconFile\" go together: the address on the website and the same file on this PC.");
-                        entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, s.Latest ?? "", "", "", null, null, 0, "skill", false, null,
+                        entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, s.Latest ?? "", "", "", null, null, 0, Kinds.Skill, false, null,
                                                        Pin(s, home, name, problems), WorksWith: s.WorksWith, GptUrl: s.GptUrl));
                     }
-                    else if (Kinds.Of(s.Kind) == "plugin")
+                    else if (Kinds.Of(s.Kind) == Kinds.Plugin)
                     {
                         // What a plugin is: no installer, so none of what follows: no uninstaller to find, nothing to
                         // close, nothing to launch, no licence to check: the repository to download and the site it lives on.
@@ -90,10 +90,10 @@ namespace SynoFen.Core
                         Need(s.Website == null || Https(s.Website), "\"website\" must be an https address.");
                         Need(s.Icon == null || Https(s.Icon), "\"icon\" must be the https address of icon.png.");
                         Need((s.Icon == null) == (s.IconFile == null), "\"icon\" and \"iconFile\" go together: the address on the website and the same file on this PC.");
-                        entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, s.Latest ?? "", "", "", null, null, 0, "plugin", false, null,
+                        entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, s.Latest ?? "", "", "", null, null, 0, Kinds.Plugin, false, null,
                                                        Pin(s, home, name, problems), Repo: s.Repo));
                     }
-                    else if (Kinds.Of(s.Kind) == "addin")
+                    else if (Kinds.Of(s.Kind) == Kinds.Addin)
                     {
                         // What an add-in is: the Revit years it installs for, its trial and its licence.
                         var hosts = s.HostVersions;
@@ -110,7 +110,7 @@ namespace SynoFen.Core
                         // cannot step out of the folder.
                         Need(s.LicenceFile == null || (s.LicenceFile.StartsWith("%LOCALAPPDATA%\\", StringComparison.OrdinalIgnoreCase) && !s.LicenceFile.Contains("..")), "\"licenceFile\" must start with %LOCALAPPDATA%\\ (and contain no ..).");
                         entries.Add(new CatalogueEntry(s.Id ?? "", s.Name ?? "", s.Description, s.Icon, s.Website, s.Latest ?? "", "", "", null,
-                                                       s.ProductId, td, "addin", false, s.LicenceFile,
+                                                       s.ProductId, td, Kinds.Addin, false, s.LicenceFile,
                                                        Pin(s, home, name, problems), HostVersions: hosts));
                     }
                     else

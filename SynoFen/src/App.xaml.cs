@@ -40,12 +40,12 @@ public partial class App : Application
         // stays minimized in the taskbar instead.
         var window = new MainWindow(settings);
         // A login background start stays in the tray: nobody asked for a window.
-        if (e.Args.Contains("--background"))
+        if (e.Args.Contains(Core.Startup.BackgroundArg))
         {
             window.WindowState = WindowState.Minimized;
         }
         window.Show();
-        if (e.Args.Contains("--background") && settings.TrayIcon)
+        if (e.Args.Contains(Core.Startup.BackgroundArg) && settings.TrayIcon)
         {
             window.Hide();
         }
@@ -232,7 +232,7 @@ public sealed class AppCard : System.ComponentModel.INotifyPropertyChanged
 
     /// <summary>A web card is not an app: there is no file to detect and nothing to install.</summary>
     public string Kind => Kinds.Of(Listing.Entry);
-    public bool IsWeb => Kind == "web";
+    public bool IsWeb => Kind == Kinds.Web;
 
     /// <summary>The install and detail columns have meaning for apps only; a link has none.</summary>
     public bool IsNotWeb => !IsWeb;
@@ -242,11 +242,11 @@ public sealed class AppCard : System.ComponentModel.INotifyPropertyChanged
     public string WebId => "Web_" + Id;
     public string Url => Listing.Entry.Url;
 
-    public bool IsSkill => Kinds.Of(Listing.Entry) == "skill";
-    public bool IsPlugin => Kinds.Of(Listing.Entry) == "plugin";
+    public bool IsSkill => Kind == Kinds.Skill;
+    public bool IsPlugin => Kind == Kinds.Plugin;
 
     /// <summary>A Revit add-in: it goes into each Revit version on this PC that it supports.</summary>
-    public bool IsAddin => Kind == "addin";
+    public bool IsAddin => Kind == Kinds.Addin;
 
     /// <summary>A skill that does not work with Claude gets no Claude button.</summary>
     public bool ForClaude => !IsSkill || Skills.WorksWith(Listing.Entry, "claude");

@@ -61,8 +61,7 @@ public partial class MainWindow : Window
         _installer = new Installer(_http, Config.DownloadFolder);
         _installer.CleanDownloads();             // leftovers of closed runs
         _account = new AccountClient(_http, Config.LicenceBase);
-        RegRuleText.Text = "8 to 64 characters. "
-            + "It cannot be your e-mail, and it cannot start or end with a space.";
+        RegRuleText.Text = PasswordRule.Text;
 
         // The three tabs are filtered now versions of the same list.
         _view = CollectionViewSource.GetDefaultView(_cards);
@@ -1755,8 +1754,7 @@ public partial class MainWindow : Window
         if (!PromptDialog.Ask(this, "Change password", "The other PCs stay signed in.", "Change password",
             [new PromptField("Current password", Password: true),
             new PromptField("New password", Password: true,
-                Hint: "8 to 64 characters. It cannot be your e-mail, "
-                    + "and it cannot start or end with a space."),
+                Hint: PasswordRule.Text),
             new PromptField("New password, once more", Password: true)],
             async v =>
             {
