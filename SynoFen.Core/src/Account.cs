@@ -61,9 +61,8 @@ public sealed class AccountClient
 
     public async Task SaveProfileAsync(string name, string? company, CancellationToken ct = default)
     {
-        var updated = await SendAsync<AccountInfo>(HttpMethod.Put, "api/account",
+        Account = await SendAsync<AccountInfo>(HttpMethod.Put, "api/account",
             new { name = name.Trim(), company = string.IsNullOrWhiteSpace(company) ? null : company.Trim() }, ct);
-        Account = updated;
     }
 
     public Task ChangePasswordAsync(string current, string next, CancellationToken ct = default) =>
@@ -79,10 +78,9 @@ public sealed class AccountClient
         // still runs; naming another PC never forgets this one.
         if (_token == null || pcId != null)
         {
-            bool signingOut = pcId == null;
             await SendAsync<object>(HttpMethod.Post, "api/account/signout",
                 pcId == null ? null : new { pc = pcId }, ct);
-            if (signingOut) Forget();
+            if (pcId == null) Forget();
         }
         else
         {

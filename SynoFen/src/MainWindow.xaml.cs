@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         var fresh = Announce.Due(_cards
             .Where(c => !_settings.HiddenApps.Contains(c.Id) && c.State.UpdateWaiting && c.Listing.Release is not null)
             .Select(c => (c.Id, c.Name, c.Listing.Release!.Version)),
-            _settings.Announced!);
+            _settings.Announced);
         // Saved even when notifications are off, so an announcement that is switched off now does
         // not come back later.
         _settings.Save();
@@ -1619,7 +1619,7 @@ public partial class MainWindow : Window
     {
         // The licence button of a card, or a row of the table.
         var licence = ((sender as FrameworkElement)?.DataContext as LicenceRow)?.Licence
-            ?? (CardOf(sender) as AppCard)?.LicenceInfo.Licence;
+            ?? CardOf(sender)?.LicenceInfo.Licence;
         if (licence is null) return;
         // Show returns false when no PC was freed. The callback returns null when it succeeds, or
         // an error text for the dialog.
